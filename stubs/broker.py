@@ -56,6 +56,8 @@ class Broker(http.server.BaseHTTPRequestHandler):
 
     def do_POST(self):
         origin = "https://localhost:%d" % self.server.server_address[1]
+        if self.path not in ("/v2/servers/enrollment/challenge", "/v2/servers/enrollment"):
+            return self.answer(404)
         try:
             body = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))))
             if self.path == "/v2/servers/enrollment/challenge":
@@ -63,8 +65,6 @@ class Broker(http.server.BaseHTTPRequestHandler):
                 with lock:
                     issued.setdefault(origin, set()).add(challenge)
                 return self.answer(200, {"broker": origin, "challenge": challenge})
-            if self.path != "/v2/servers/enrollment":
-                return self.answer(404)
             enrollment, challenge = body["enrollment"], body["challenge"]
             key = enrollment["publicKey"]
             statement = "\n".join(["mymfa-server-enrollment-v1", enrollment["tenantId"], enrollment["fqdn"],
@@ -83,7 +83,7 @@ class Broker(http.server.BaseHTTPRequestHandler):
             self.answer(200, {"id": rid, "broker": origin, "tenantId": enrollment["tenantId"],
                               "fqdn": enrollment["fqdn"], "requiredProofs": 2, "proofCount": count,
                               "state": "pending-approval" if count >= 2 else "awaiting-broker-proof"})
-        except (ValueError, KeyError, TypeError, AttributeError):
+        except (ValueError, KeyError, TypeError):
             self.answer(400)
 
 
