@@ -9,7 +9,6 @@ namespace System.Security.Cryptography {
 	internal sealed class RSACryptoServiceProvider : IDisposable {
 		private readonly RSA key;
 		private readonly string path;
-		private bool persist;
 
 		public RSACryptoServiceProvider(int dwKeySize, CspParameters parameters) {
 			path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MachineKeys", parameters.KeyContainerName);
@@ -20,9 +19,7 @@ namespace System.Security.Cryptography {
 		}
 
 		public bool PersistKeyInCsp {
-			get { return persist; }
 			set {
-				persist = value;
 				if (value && !File.Exists(path))
 					File.WriteAllText(path, key.ToXmlString(true));
 			}
