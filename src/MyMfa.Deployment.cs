@@ -79,7 +79,9 @@ namespace MyMfa.Deployment {
 					using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
 						if (response.StatusCode == HttpStatusCode.OK)
 							reachable++;
-				} catch (WebException) {
+				} catch (WebException ex) {
+					if (ex.Response != null)
+						ex.Response.Close();
 				} catch (System.Security.SecurityException) {
 				}
 			}
@@ -248,7 +250,10 @@ namespace MyMfa.Deployment {
 							return "Registration=PendingApproval;VerifiedBrokers=" + verified.Count + ";RequiredBrokers=2;Protection=Inactive;RegistrationId=" + rid;
 					} catch (Exception ex) {
 						// Network, parsing and missing-field errors skip only this broker; any
-						// other exception escapes to the caller, which logs a local error.
+						// other exception escapes to the caller, which logs a local error. A
+						// broker's error reply is closed here so its connection is not held.
+						if (ex is WebException && ((WebException)ex).Response != null)
+							((WebException)ex).Response.Close();
 						if (ex is WebException || ex is IOException || ex is ArgumentException || ex is FormatException || ex is KeyNotFoundException || ex is InvalidOperationException)
 							continue;
 						throw;
