@@ -173,7 +173,7 @@ namespace MyMfa.Deployment {
 			using (StreamReader reader = new StreamReader(stream)) {
 				// One extra character beyond the 16384 JSON limit detects an oversized body:
 				// filling the buffer means the reply was too long and is rejected.
-				char[] buffer = new char[16385];
+				char[] buffer = new char[Json.MaxJsonLength + 1];
 				int count = 0;
 				int read;
 				while (count < buffer.Length && (read = reader.Read(buffer, count, buffer.Length - count)) > 0)
