@@ -206,11 +206,11 @@ namespace MyMfa.Deployment {
 				RSAParameters p = rsa.ExportParameters(false);
 				string modulus = Convert.ToBase64String(p.Modulus), exponent = Convert.ToBase64String(p.Exponent);
 				var body = new { tenantId = cfg.TenantId, fqdn = fqdn, serviceType = cfg.ServiceType, publicKey = new { algorithm = "RSA", modulus = modulus, exponent = exponent }, agentVersion = "0.2.0" };
-				string expected = "mymfa-server-enrollment-v1\n" + cfg.TenantId + "\n" + fqdn + "\n" + cfg.ServiceType + "\n" + modulus + "\n" + exponent;
+				string statement = "mymfa-server-enrollment-v1\n" + cfg.TenantId + "\n" + fqdn + "\n" + cfg.ServiceType + "\n" + modulus + "\n" + exponent;
 				string id;
 				// The expected registration id is the lowercase hex SHA-256 of the enrollment
 				// statement, compared against the broker's returned id.
-				using (SHA256 digest = SHA256.Create()) id = BitConverter.ToString(digest.ComputeHash(Encoding.UTF8.GetBytes(expected))).Replace("-", "").ToLowerInvariant();
+				using (SHA256 digest = SHA256.Create()) id = BitConverter.ToString(digest.ComputeHash(Encoding.UTF8.GetBytes(statement))).Replace("-", "").ToLowerInvariant();
 				HashSet<string> verified = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 				bool pending = false;
 				foreach (Uri endpoint in cfg.Brokers) {
@@ -220,10 +220,10 @@ namespace MyMfa.Deployment {
 						string norm = endpoint.GetLeftPart(UriPartial.Authority).TrimEnd('/');
 						if (verified.Contains(norm))
 							continue;
-						var c = Post(endpoint, "v2/servers/enrollment/challenge", body);
-						if (Convert.ToString(c["broker"]).TrimEnd('/') != norm)
+						var challengeReply = Post(endpoint, "v2/servers/enrollment/challenge", body);
+						if (Convert.ToString(challengeReply["broker"]).TrimEnd('/') != norm)
 							continue;
-						string challenge = Convert.ToString(c["challenge"]);
+						string challenge = Convert.ToString(challengeReply["challenge"]);
 						// A challenge must be exactly 44 Base64 characters decoding to 32 bytes;
 						// anything else skips this broker.
 						if (challenge.Length != 44 || Convert.FromBase64String(challenge).Length != 32)
@@ -231,19 +231,19 @@ namespace MyMfa.Deployment {
 						// The signed text is the enrollment statement plus the broker's challenge,
 						// so each signature is tied to one challenge and to this exact key,
 						// tenant, FQDN and service type.
-						byte[] signature = rsa.SignData(Encoding.UTF8.GetBytes(expected + "\n" + challenge), CryptoConfig.MapNameToOID("SHA256"));
+						byte[] signature = rsa.SignData(Encoding.UTF8.GetBytes(statement + "\n" + challenge), CryptoConfig.MapNameToOID("SHA256"));
 						var proof = new { enrollment = body, challenge = challenge, signature = Convert.ToBase64String(signature) };
-						var r = Post(endpoint, "v2/servers/enrollment", proof);
-						string rid = Convert.ToString(r["id"]), state = Convert.ToString(r["state"]);
+						var enrollmentReply = Post(endpoint, "v2/servers/enrollment", proof);
+						string rid = Convert.ToString(enrollmentReply["id"]), state = Convert.ToString(enrollmentReply["state"]);
 						// Any mismatch in the echoed fields stops the whole pass instead of trying
 						// the next broker, so one inconsistent broker reply marks registration as
 						// unexpected.
-						if (rid != id || Convert.ToString(r["broker"]).TrimEnd('/') != norm || Convert.ToInt32(r["requiredProofs"]) != 2 || Convert.ToString(r["tenantId"]) != cfg.TenantId || Convert.ToString(r["fqdn"]) != fqdn || (state != "pending-approval" && state != "awaiting-broker-proof"))
+						if (rid != id || Convert.ToString(enrollmentReply["broker"]).TrimEnd('/') != norm || Convert.ToInt32(enrollmentReply["requiredProofs"]) != 2 || Convert.ToString(enrollmentReply["tenantId"]) != cfg.TenantId || Convert.ToString(enrollmentReply["fqdn"]) != fqdn || (state != "pending-approval" && state != "awaiting-broker-proof"))
 							return "Registration=UnexpectedResponse;Protection=Inactive";
 						verified.Add(norm);
 						// Pending is overwritten on every accepted reply, so only the most recent
 						// broker's state and proof count decide it.
-						pending = state == "pending-approval" && Convert.ToInt32(r["proofCount"]) >= 2;
+						pending = state == "pending-approval" && Convert.ToInt32(enrollmentReply["proofCount"]) >= 2;
 						// Success needs two distinct broker origins verified and the latest reply
 						// reporting at least two proofs; otherwise the loop continues.
 						if (verified.Count >= 2 && pending)
