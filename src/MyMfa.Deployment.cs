@@ -94,11 +94,9 @@ namespace MyMfa.Deployment {
 			if (Interlocked.Exchange(ref busy, 1) != 0)
 				return;
 			try {
-				Configuration cfg;
-				string status;
 				try {
-					cfg = Configuration.Read();
-					status = cfg == null ? "NotConfigured" : Enrollment.Register(cfg);
+					Configuration cfg = Configuration.Read();
+					string status = cfg == null ? "NotConfigured" : Enrollment.Register(cfg);
 					// Only a change in status is written to the event log, so a steady state logs
 					// once rather than every minute.
 					if (status != last) {
@@ -112,7 +110,6 @@ namespace MyMfa.Deployment {
 							last = "Registration=LocalConfigurationOrKeyError;Protection=Inactive";
 						}
 					} catch { }
-					return;
 				}
 			} finally {
 				Interlocked.Exchange(ref busy, 0);
